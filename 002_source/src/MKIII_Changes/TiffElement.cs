@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Agilent.MicroArray.Util;
+using System.Reflection;
 
 namespace Agilent.MicroArray.ScanImageLib
 {

@@ -1,5 +1,4 @@
 using System;
-using Agilent.MicroArray.Util;
 
 namespace Agilent.MicroArray.ScanImageLib
 {

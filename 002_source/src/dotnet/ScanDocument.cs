@@ -295,7 +295,7 @@ namespace Agilent.MicroArray.ScanImageLib
                 }
             }
             //this is a raw scan image.     
-            else if (ImageHeader.ScanTIFFType == ScanTIFFTypeEnum.SCAN)
+            else if (ImageHeader.ScanTIFFType == TiffDynamicRangeType.Tiff16bits)
             {
                 //have to convert the unsigned ints to unsigned short ints.
                 UInt32 lsize = m_Directories[page].LineSize / 2;
@@ -392,7 +392,7 @@ namespace Agilent.MicroArray.ScanImageLib
         {
             int cur = 0;
             UInt32 reqfactor = m_Directories[page].ReductionFactor;
-            if ((ImageHeader.ScanTIFFType == ScanTIFFTypeEnum.SCAN) || (reqfactor > 1))
+            if ((ImageHeader.ScanTIFFType == TiffDynamicRangeType.Tiff16bits) || (reqfactor > 1))
             {
                 //have to convert the unsigned ints to unsigned short ints.
                 UInt32 lsize = m_Directories[page].LineSize / 2;
@@ -462,15 +462,21 @@ namespace Agilent.MicroArray.ScanImageLib
                 }
                 cur = (int)(lsize * 4) * (int)(linenumber % m_Directories[page].RowsPerStrip);
                 UInt32 percentValue = 0;
+                if (m_packedScanline == null)
+                    m_packedScanline = new UInt32[lsize];
                 for (int i = 0; i < lsize; i++)
                 {
-                    percentValue = BitConverter.ToUInt32(m_uncompressed, cur);
+                    m_packedScanline[i] = BitConverter.ToUInt32(m_uncompressed, cur);
+                    cur += 4;
+                }
+                m_Directories[page].CustomTags.UnPackBuffer(m_packedScanline, line, lsize, ImageHeader.ImageWidth);
+                for (int i = 0; i < line.Length; i++)
+                {
+                    percentValue = line[i];
                     if (percentValue > 1048575)
                     {
                         throw new Exception(string.Format("Image data (row = {0}, column = {1}, value = {2}) is larger than 20-bit value, not supported!.", linenumber + 1, i, percentValue));
                     }
-                    line[i] = percentValue;
-                    cur += 4;
                 }
             }
         }
@@ -539,7 +545,7 @@ namespace Agilent.MicroArray.ScanImageLib
         public Bitmap GetImage(tRegion region, Bitmap BM, ProcessImageOperation red, ProcessImageOperation green, bool doVisit)
         {
             UInt32 numch = ImageHeader.NumChannels;
-            bool haspreview = m_Directories[0].CustomTags.HasPreviewScans;
+            bool haspreview = m_Directories[0].CustomTags.HasPreviewScans == 1;
 
             //create a new one if the old one doesn't fit the criteria..
             //that is either its size is wrong, OR it has a special extra

@@ -411,7 +411,9 @@ namespace Agilent.MicroArray.ScanImageLib
 							{
 								tagData = new byte[i * 4];
 							}
-							stream.Read(tagData, 0, i*4);
+							stream.Read(tagData, 0, i * 2);
+							for (int k = i - 1; k >= 0; k--)		//	widen the SHORT counts in place
+								BitConverter.GetBytes((uint)BitConverter.ToUInt16(tagData, k * 2)).CopyTo(tagData, k * 4);
 						}
 					}
 				}
@@ -583,7 +585,10 @@ namespace Agilent.MicroArray.ScanImageLib
 					customDescription += string.Format(" [Image{0}: {1}]", i + 1, header.HostComputerInfo[i]);
 				}
 			}
-			this.SetString(TiffDict.TIFFTAG_AT_BSP_DESC, customDescription);
+			if (this.m_listOfElements.ContainsKey(TiffDict.TIFFTAG_AT_BSP_DESC))
+			{
+				this.SetString(TiffDict.TIFFTAG_AT_BSP_DESC, customDescription);
+			}
 
 			SetByteCountsReserveOffsets(this.GetInt(TiffDict.TIFFTAG_IMAGEWIDTH), this.GetInt(TiffDict.TIFFTAG_IMAGELENGTH),
 				this.GetInt(TiffDict.TIFFTAG_COMPRESSION), this.GetInt(TiffDict.TIFFTAG_ROWSPERSTRIP), this.GetInt(TiffDict.TIFFTAG_BITSPERSAMPLE)); 
@@ -1079,8 +1084,11 @@ namespace Agilent.MicroArray.ScanImageLib
 			SetInt(TiffDict.TIFFTAG_MAXSAMPLEVALUE, 65535);
 			SetInt(TiffDict.TIFFTAG_PLANARCONFIG, TiffDict.PLANARCONFIG_CONTIG);
 			SetInt(TiffDict.TIFFTAG_RESOLUTIONUNIT, TiffDict.RESUNIT_CENTIMETER);
-			SetInt(TiffDict.TIFFTAG_MDFILETAG, 128);
-			SetRational(TiffDict.TIFFTAG_MDSCALEPIXEL, 1, 1);
+			if (this.m_listOfElements.ContainsKey(TiffDict.TIFFTAG_MDFILETAG))
+			{
+				SetInt(TiffDict.TIFFTAG_MDFILETAG, 128);
+				SetRational(TiffDict.TIFFTAG_MDSCALEPIXEL, 1, 1);
+			}
 		}
 
 		private void SetByteCountsReserveOffsets(uint width, uint height, uint compress, uint rowsPerStrip, uint pixsize)
