@@ -12,11 +12,12 @@ namespace SyroDex {
             try {
                 Module[] exeArray = Assembly.GetExecutingAssembly().GetModules();
                 string xmlFile = args[0];
-                string outBlkFile = Path.GetDirectoryName( exeArray[0].FullyQualifiedName ) + "\\temp\\feats.blk";
-                string outTxtFile = Path.GetDirectoryName( exeArray[0].FullyQualifiedName ) + "\\temp\\feats.txt";
-                string xsltPath = Path.GetDirectoryName( exeArray[0].FullyQualifiedName ) + "\\features.xslt";
-                string xsltPath2 = Path.GetDirectoryName( exeArray[0].FullyQualifiedName ) + "\\gridtemplate.xslt";
+                string outBlkFile = Path.Combine( Path.GetDirectoryName( exeArray[0].FullyQualifiedName ), "temp", "feats.blk" );
+                string outTxtFile = Path.Combine( Path.GetDirectoryName( exeArray[0].FullyQualifiedName ), "temp", "feats.txt" );
+                string xsltPath = Path.Combine( Path.GetDirectoryName( exeArray[0].FullyQualifiedName ), "features.xslt" );
+                string xsltPath2 = Path.Combine( Path.GetDirectoryName( exeArray[0].FullyQualifiedName ), "gridtemplate.xslt" );
 
+                Directory.CreateDirectory( Path.GetDirectoryName( outBlkFile ) );
                 ASCIIEncoding encoding = new ASCIIEncoding();               
                 XmlTextReader reader = new XmlTextReader(xmlFile);
                 reader.XmlResolver = null;
@@ -38,7 +39,7 @@ namespace SyroDex {
                 myXslTrans = null;                
             } catch ( Exception ex ) {
                 Module[] exeArray1 = Assembly.GetExecutingAssembly().GetModules();
-                string errorLog = Path.GetDirectoryName( exeArray1[0].FullyQualifiedName ) + "\\appErrorLog.txt";
+                string errorLog = Path.Combine( Path.GetDirectoryName( exeArray1[0].FullyQualifiedName ), "appErrorLog.txt" );
                 StreamWriter logWriter = new StreamWriter( errorLog );
                 logWriter.WriteLine( ex.Message );
                 logWriter.Close();
