@@ -411,7 +411,10 @@ namespace Agilent.MicroArray.ScanImageLib
 							{
 								tagData = new byte[i * 4];
 							}
-							stream.Read(tagData, 0, i * 2);
+							if (i == 2)		//	two SHORT counts stand in the entry itself
+								CopyData(entry.Value.Offset, tagData, 0, 4);
+							else
+								stream.Read(tagData, 0, i * 2);
 							for (int k = i - 1; k >= 0; k--)		//	widen the SHORT counts in place
 								BitConverter.GetBytes((uint)BitConverter.ToUInt16(tagData, k * 2)).CopyTo(tagData, k * 4);
 						}
