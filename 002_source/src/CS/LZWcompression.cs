@@ -21,10 +21,6 @@ namespace Agilent.MicroArray.ScanImageLib
         private int m_NextCode;
         private int m_NumBits;
 
-        public LZWcompression()
-        {
-        }
-
         public override int Encode(byte[] input, ref byte[] encoded)
         {
             if (m_EncodeTable == null)
