@@ -1,3 +1,7 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using Agilent.MicroArray.ScanImageLib;
 using Xunit;
 
@@ -69,6 +73,31 @@ namespace ProgramTests
             Assert.Equal(70000 + Pixel(0, 8, 5), Scans.Line(output, 0, 5)[0]);
             output.Close();
             input.Close();
+        }
+
+        [Fact]
+        public void FillsWhatCannotBeReadWithZerosInEveryChunk()
+        {
+            // 4 x 250 pixels cut off at row 50; a cache too small for a row still holds 100 rows, so 3 chunks
+            string source = Scans.TempFile("cut.tif");
+            Scans.Write(source, Scans.Header(4, 250, 5, false, false, 1), true, Pixel);
+            using (FileStream file = new FileStream(source, FileMode.Open))
+                file.SetLength(file.Length - 200 * 8);
+            ScanDocument input = new ScanDocument(source);
+
+            string path = Scans.TempFile("zeros.tif");
+            TransformImage transform = new TransformImage(TransformType.TFNone, 0.001);
+            transform.InitializeScan(path, input.ImageHeader, input.ImageHeader.Channels[0], false, true);
+            string error = null;
+            Assert.True(Task.Run(() => transform.TransformWithImage(0, input, 0, true, ref error)).Wait(TimeSpan.FromSeconds(30)));
+            transform.Close();
+            input.Close();
+
+            Assert.StartsWith("Not enough tiff image data", error);
+            ScanDocument output = new ScanDocument(path);
+            for (uint y = 0; y < 250; y++)
+                Assert.Equal(Enumerable.Range(0, 4).Select(x => y < 50 ? Pixel(0, (uint)x, y) : 0u), Scans.Line(output, 0, y));
+            output.Close();
         }
     }
 }

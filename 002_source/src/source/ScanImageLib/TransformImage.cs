@@ -129,18 +129,19 @@ namespace Agilent.MicroArray.ScanImageLib
 
             uint numlines = (uint)m_CachedLines.Count;
 
-            // clear the cache
-            for (int ix = 0; ix < numlines; ix++)
-            {
-                Array.Clear(m_CachedLines[ix], 0, m_CachedLines[ix].Length);
-            }
-
             while ( orow < NewGeometry.TransformSize.NumRows )
             {
                 if ( ( numlines + orow ) >= NewGeometry.TransformSize.NumRows )
                 {
                     numlines = ( uint )( NewGeometry.TransformSize.NumRows - orow );
                 }
+
+                // clear the cache
+                for (int ix = 0; ix < numlines; ix++)
+                {
+                    Array.Clear(m_CachedLines[ix], 0, m_CachedLines[ix].Length);
+                }
+
                 for ( uint row = 0; (!bFoundReadError) && ( row < input.ImageHeader.ImageLength ); row++ )
                 {
                     try
@@ -157,6 +158,10 @@ namespace Agilent.MicroArray.ScanImageLib
                         else
                         {
                             errMsg = me.Message;
+                            if ( line != null )
+                            {
+                                Array.Clear( line, 0, line.Length );
+                            }
                         }
                     }
 
@@ -231,7 +236,7 @@ namespace Agilent.MicroArray.ScanImageLib
             // number of lines to be kept in memory
             uint linestoread = transformimagesize / this.NewGeometry.TransformSize.NumCols;
             
-            if ( linestoread > 0 && linestoread < 100 )
+            if ( linestoread < 100 )
             {
                 linestoread = 100;
             }
