@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using Agilent.MicroArray.ScanImageLib;
 using Xunit;
 
@@ -60,6 +61,22 @@ namespace ProgramTests
             Assert.Equal(1750, ((ContrastStretch)scaling[0]).CalculatedMax);
             Assert.Equal(0, ((ContrastStretch)scaling[1]).CalculatedMin);
             Assert.Equal(3500, ((ContrastStretch)scaling[1]).CalculatedMax);
+            scan.Close();
+        }
+
+        [Fact]
+        public void LeavesAChannelWithoutAnOperationUnscaledInABitmapOfTheRegionsSize()
+        {
+            ScanDocument scan = Scan();
+            tRegion region = new tRegion(1, 2, 5, 3);
+            Assert.Null(scan.BuildScaling(region, new ContrastStretch(255, 0), null)[1]);
+
+            // a bitmap of another size is replaced by one of the region's size
+            Bitmap image = scan.GetImage(region, new Bitmap(2, 2, PixelFormat.Format24bppRgb), new ContrastStretch(255, 0), null, true);
+            Assert.Equal(5, image.Width);
+            Assert.Equal(3, image.Height);
+            Assert.Equal(255, image.GetPixel(4, 2).R);
+            Assert.Equal((byte)Pixel(1, 6, 3), image.GetPixel(4, 2).G);
             scan.Close();
         }
     }

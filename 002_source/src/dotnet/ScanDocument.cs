@@ -138,6 +138,7 @@ namespace Agilent.MicroArray.ScanImageLib
                 }
                 catch (Exception e)
                 {
+                    m_Stream.Close();
                     throw e;
                 }
             }
@@ -535,7 +536,7 @@ namespace Agilent.MicroArray.ScanImageLib
                     {
                         GetScanline((UInt32)cy, cx, ref tempRow);
                         for (UInt32 cz = region.m_Left; cz < region.m_Width + region.m_Left; cz++)
-                            pixelOpArray[cy].VisitPixel((int)cz, (int)cx, (int)tempRow[cz]);
+                            pixelOpArray[cy]?.VisitPixel((int)cz, (int)cx, (int)tempRow[cz]);
                     }
                 }
             }
@@ -550,7 +551,7 @@ namespace Agilent.MicroArray.ScanImageLib
             //create a new one if the old one doesn't fit the criteria..
             //that is either its size is wrong, OR it has a special extra
             //preview image.
-            if (BM == null)
+            if (BM == null || BM.Width != region.m_Width || BM.Height != region.m_Height)
                 BM = new Bitmap((int)region.m_Width,
                     (int)region.m_Height, PixelFormat.Format24bppRgb);
 
@@ -584,7 +585,7 @@ namespace Agilent.MicroArray.ScanImageLib
                         GetScanline((UInt32)cy, cx, ref tempRow);
                         for (UInt32 cz = region.m_Left; cz < region.m_Width + region.m_Left; cz++)
                         {
-                            pixelOpArray[cy].VisitPixel((int)cz, (int)cx, (int)tempRow[cz]);
+                            pixelOpArray[cy]?.VisitPixel((int)cz, (int)cx, (int)tempRow[cz]);
                         }
                     }
                 }
@@ -599,26 +600,32 @@ namespace Agilent.MicroArray.ScanImageLib
 
             Marshal.Copy(Scan0, rgbValues, 0, Length);
 
-            for (int cy = 0; cy < numch; cy++)
+            try
             {
-                int channeloffset = 2 - (int)ImageHeader.Channels[cy].channel;//bitmaps are in the colors BGR not RGB
-                for (UInt32 cx = region.m_Top; cx < region.m_Height + region.m_Top; cx++)
+                for (int cy = 0; cy < numch; cy++)
                 {
-                    offset = (int)(cx - region.m_Top) * bmd.Stride + channeloffset;
-                    GetScanline((UInt32)cy, cx, ref tempRow);
-                    for (UInt32 cz = region.m_Left; cz < region.m_Width + region.m_Left; cz++)
+                    int channeloffset = 2 - (int)ImageHeader.Channels[cy].channel;//bitmaps are in the colors BGR not RGB
+                    for (UInt32 cx = region.m_Top; cx < region.m_Height + region.m_Top; cx++)
                     {
-                        rgbValues[offset] = (byte)tempRow[cz];
-                        if (pixelOpArray[cy] != null)
+                        offset = (int)(cx - region.m_Top) * bmd.Stride + channeloffset;
+                        GetScanline((UInt32)cy, cx, ref tempRow);
+                        for (UInt32 cz = region.m_Left; cz < region.m_Width + region.m_Left; cz++)
                         {
-                            rgbValues[offset] = (byte)pixelOpArray[cy].TransformPixel((int)tempRow[cz]);
+                            rgbValues[offset] = (byte)tempRow[cz];
+                            if (pixelOpArray[cy] != null)
+                            {
+                                rgbValues[offset] = (byte)pixelOpArray[cy].TransformPixel((int)tempRow[cz]);
+                            }
+                            offset += 3;
                         }
-                        offset += 3;
                     }
                 }
+                System.Runtime.InteropServices.Marshal.Copy(rgbValues, 0, Scan0, Length);
             }
-            System.Runtime.InteropServices.Marshal.Copy(rgbValues, 0, Scan0, Length);
-            BM.UnlockBits(bmd);
+            finally
+            {
+                BM.UnlockBits(bmd);
+            }
 
             return BM;
         }
@@ -840,7 +847,10 @@ namespace Agilent.MicroArray.ScanImageLib
 
             m_TiffHeader = new TIFF_HEADER();
             if (m_Stream.Length < m_TiffHeader.SizeOf())
+            {
+                m_Stream.Close();
                 throw new Exception("Bad File size");
+            }
 
             m_outputbuffer = new byte[m_TiffHeader.SizeOf()];
             m_Stream.Seek(0, SeekOrigin.Begin);
@@ -852,7 +862,10 @@ namespace Agilent.MicroArray.ScanImageLib
 
             if ((m_TiffHeader.ByteOrder != TiffDict.TIFF_LITTLENDIAN) ||
                 (m_TiffHeader.Version != TiffDict.TIFF_VERSION))
+            {
+                m_Stream.Close();
                 throw new Exception("Bad magic header");
+            }
             ImageHeader = new ScanImageHeader();
         }
 
