@@ -70,5 +70,21 @@ namespace ProgramTests
             Assert.Equal(Enumerable.Range(0, 30).Select(x => (uint)x + 700 + 5000), Scans.Line(scan, 1, 7));
             scan.Close();
         }
+
+        [Fact]
+        public void WritesAHeaderDatedNowWithPreviewPagesOnlyWhenAsked()
+        {
+            ScanImageHeader header = Scans.Header(30, 12, 3, false, false, 2);
+            DateTime created = DateTime.ParseExact(header.ScanCreationDate, "yyyy:MM:dd HH:mm:ss", null);
+            Assert.InRange(DateTime.Now - created, TimeSpan.Zero, TimeSpan.FromMinutes(1));
+
+            // 3 um and 20-bit scans have preview pages, but only when they are asked for
+            foreach (ScanImageHeader single in new[] { header, Scans.Header(30, 12, 5, true, false, 2) })
+            {
+                ScanDocument scan = new ScanDocument(Scans.TempFile("single.tif"), single, 2, false, true);
+                Assert.Equal(2u, scan.NumPages);
+                scan.Close();
+            }
+        }
     }
 }

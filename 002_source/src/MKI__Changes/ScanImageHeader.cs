@@ -123,7 +123,7 @@ namespace Agilent.MicroArray.ScanImageLib
             this.CalibratedLaserValues = new double[2];
             this.CalibrationErrorStatus = new UInt32[2];
 
-            this.ScanCreationDate = DateTime.Now.ToString("yyyy:MM:dd hh:mm:ss");
+            this.ScanCreationDate = DateTime.Now.ToString("yyyy:MM:dd HH:mm:ss");
             this.CompressTiff = false;
             this.CreationGUID = Guid.NewGuid();
             this.OriginalGUID = this.CreationGUID;
@@ -236,8 +236,8 @@ namespace Agilent.MicroArray.ScanImageLib
         {
             //Multistrip tiffs are autoasplit into multiple pages after 3GB (we hit that limit at 5u
             UInt32 pages = 1;
-            if (multipage == true && this.ResolutionX < 5.0 ||
-                this.ResolutionY < 5.0 || this.ScanTIFFType == TiffDynamicRangeType.Tiff20bits)
+            if (multipage == true && (this.ResolutionX < 5.0 ||
+                this.ResolutionY < 5.0 || this.ScanTIFFType == TiffDynamicRangeType.Tiff20bits))
             {
                 pages = 2;
             }

@@ -582,7 +582,7 @@ namespace Agilent.MicroArray.ScanImageLib
 			string customDescription = header.Description;
 			if(header.IsAgilentConverted)
 			{
-				customDescription += string.Format(" [Tiff converted at {0}]", DateTime.Now.ToString("yyyy:MM:dd hh:mm:ss"));
+				customDescription += string.Format(" [Tiff converted at {0}]", DateTime.Now.ToString("yyyy:MM:dd HH:mm:ss"));
 				for (int i = 0; i < 2; i++)
 				{
 					customDescription += string.Format(" [Image{0}: {1}]", i + 1, header.HostComputerInfo[i]);
@@ -646,11 +646,11 @@ namespace Agilent.MicroArray.ScanImageLib
 
 				if (resunit == TiffDict.RESUNIT_INCH)			//	inch
 				{
-					header.ResolutionX = (uint)(25400 / (myres.Numerator.Value / myres.Denominator.Value));
+					header.ResolutionX = (uint)(25400.0 * myres.Denominator.Value / myres.Numerator.Value);
 				}
 				else if (resunit == TiffDict.RESUNIT_CENTIMETER)	//	cm
 				{
-					header.ResolutionX = 10000.0 / (myres.Numerator.Value / myres.Denominator.Value);
+					header.ResolutionX = 10000.0 * myres.Denominator.Value / myres.Numerator.Value;
 				}
 				else
 				{
@@ -669,11 +669,11 @@ namespace Agilent.MicroArray.ScanImageLib
 
 				if (resunit == TiffDict.RESUNIT_INCH)			//	inch
 				{
-					header.ResolutionY = (uint)(25400 / (myres.Numerator.Value / myres.Denominator.Value));
+					header.ResolutionY = (uint)(25400.0 * myres.Denominator.Value / myres.Numerator.Value);
 				}
 				else if (resunit == TiffDict.RESUNIT_CENTIMETER)	//	cm
 				{
-					header.ResolutionY = 10000.0 / (myres.Numerator.Value / myres.Denominator.Value);
+					header.ResolutionY = 10000.0 * myres.Denominator.Value / myres.Numerator.Value;
 				}
 				else
 				{
