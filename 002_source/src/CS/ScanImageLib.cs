@@ -744,8 +744,8 @@ namespace Agilent.MicroArray.ScanImageLib
         {
             get
             {
-                if (m_End.Row == m_Start.Row 
-                    || m_End.Col == m_Start.Col)
+                if (m_End.Row < m_Start.Row 
+                    || m_End.Col < m_Start.Col)
                     return new SizeIndex(0, 0);
 
                 return new SizeIndex(m_End.Row - m_Start.Row + 1, m_End.Col - m_Start.Col + 1);

@@ -204,7 +204,7 @@ namespace Agilent.MicroArray.ScanImageLib
             TiffType = TIFFDataType.TIFF_SHORT;
         }
 
-        public UInt32[] Value { get; set; }
+        public UInt16[] Value { get; set; }
     }
 
     /// <summary>
@@ -352,7 +352,7 @@ namespace Agilent.MicroArray.ScanImageLib
                 {
                     sizeOf += 1;
                 }
-                else if (type == typeof(UInt32) || type == typeof(Int32[]))
+                else if (type == typeof(UInt32) || type == typeof(UInt32[]))
                 {
                     sizeOf += 4;
                 }
@@ -403,7 +403,7 @@ namespace Agilent.MicroArray.ScanImageLib
                     byte[] value = (byte[])prop.GetValue(this, null);
                     foreach (byte val in value)
                     {
-                        BitConverter.GetBytes((Int16)val).CopyTo(array, (int)arrayOffset);
+                        array[arrayOffset] = val;
                         arrayOffset += 1;
                     }
                 }
