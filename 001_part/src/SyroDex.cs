@@ -9,6 +9,8 @@ namespace SyroDex {
 
     class Program {
         static int Main(string[] args) {
+            XmlTextReader reader = null;
+            FileStream fstream = null;
             try {
                 Module[] exeArray = Assembly.GetExecutingAssembly().GetModules();
                 string xmlFile = args[0];
@@ -19,11 +21,11 @@ namespace SyroDex {
 
                 Directory.CreateDirectory( Path.GetDirectoryName( outBlkFile ) );
                 ASCIIEncoding encoding = new ASCIIEncoding();               
-                XmlTextReader reader = new XmlTextReader(xmlFile);
+                reader = new XmlTextReader(xmlFile);
                 reader.XmlResolver = null;
                 XPathDocument document = new XPathDocument(reader);
                 XslCompiledTransform myXslTrans = new XslCompiledTransform();
-                FileStream fstream = new FileStream(outBlkFile, System.IO.FileMode.Create);               
+                fstream = new FileStream(outBlkFile, System.IO.FileMode.Create);               
                 myXslTrans.Load( xsltPath );
                 myXslTrans.Transform( document, null, fstream );
                 fstream.Close();
@@ -38,6 +40,8 @@ namespace SyroDex {
                 reader.Close();
                 myXslTrans = null;                
             } catch ( Exception ex ) {
+                if ( fstream != null ) fstream.Close();
+                if ( reader != null ) reader.Close();
                 Module[] exeArray1 = Assembly.GetExecutingAssembly().GetModules();
                 string errorLog = Path.Combine( Path.GetDirectoryName( exeArray1[0].FullyQualifiedName ), "appErrorLog.txt" );
                 StreamWriter logWriter = new StreamWriter( errorLog );
