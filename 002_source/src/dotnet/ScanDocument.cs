@@ -532,11 +532,13 @@ namespace Agilent.MicroArray.ScanImageLib
             {
                 for (int cy = 0; cy < ImageHeader.NumChannels; cy++)
                 {
+                    if (pixelOpArray[cy] == null)
+                        continue;
                     for (UInt32 cx = region.m_Top; cx < region.m_Height + region.m_Top; cx++)
                     {
                         GetScanline((UInt32)cy, cx, ref tempRow);
                         for (UInt32 cz = region.m_Left; cz < region.m_Width + region.m_Left; cz++)
-                            pixelOpArray[cy]?.VisitPixel((int)cz, (int)cx, (int)tempRow[cz]);
+                            pixelOpArray[cy].VisitPixel((int)cz, (int)cx, (int)tempRow[cz]);
                     }
                 }
             }
@@ -580,12 +582,14 @@ namespace Agilent.MicroArray.ScanImageLib
             {
                 for (int cy = 0; cy < numch; cy++)
                 {
+                    if (pixelOpArray[cy] == null)
+                        continue;
                     for (UInt32 cx = region.m_Top; cx < region.m_Height + region.m_Top; cx++)
                     {
                         GetScanline((UInt32)cy, cx, ref tempRow);
                         for (UInt32 cz = region.m_Left; cz < region.m_Width + region.m_Left; cz++)
                         {
-                            pixelOpArray[cy]?.VisitPixel((int)cz, (int)cx, (int)tempRow[cz]);
+                            pixelOpArray[cy].VisitPixel((int)cz, (int)cx, (int)tempRow[cz]);
                         }
                     }
                 }
