@@ -15,7 +15,7 @@ namespace Agilent.MicroArray.ScanImageLib
         private const int BITS_MAX = 12;
         private const int TABLE_SIZE = 1 << BITS_MAX;
 
-        private CodeString1[] m_EncodeTable;
+        private CodeStringNode[] m_EncodeTable;
         private CodeString[] m_DecodeTable;
         private BitWriter m_Writer;
         private int m_NextCode;
@@ -25,9 +25,9 @@ namespace Agilent.MicroArray.ScanImageLib
         {
             if (m_EncodeTable == null)
             {
-                m_EncodeTable = new CodeString1[TABLE_SIZE];
+                m_EncodeTable = new CodeStringNode[TABLE_SIZE];
                 for (int i = 0; i < 256; i++)
-                    m_EncodeTable[i] = new CodeString1((byte)i);
+                    m_EncodeTable[i] = new CodeStringNode((byte)i);
             }
             m_Writer = new BitWriter();
             m_Writer.WordArray = encoded;
@@ -136,7 +136,7 @@ namespace Agilent.MicroArray.ScanImageLib
         private void AddEncodeEntry(uint prefix, byte k)
         {
             uint code = (uint)m_NextCode;
-            m_EncodeTable[code] = new CodeString1(k, prefix);
+            m_EncodeTable[code] = new CodeStringNode(k, prefix);
             uint node = m_EncodeTable[prefix].First;
             if (node == UInt32.MaxValue)
             {
@@ -145,7 +145,7 @@ namespace Agilent.MicroArray.ScanImageLib
             }
             while (true)
             {
-                CodeString1 parent = m_EncodeTable[node];
+                CodeStringNode parent = m_EncodeTable[node];
                 node = k < parent.K ? parent.NextLeft : parent.NextRight;
                 if (node == UInt32.MaxValue)
                 {

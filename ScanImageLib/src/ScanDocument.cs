@@ -462,7 +462,7 @@ namespace Agilent.MicroArray.ScanImageLib
                     lastpageread = (int)page;
                 }
                 cur = (int)(lsize * 4) * (int)(linenumber % m_Directories[page].RowsPerStrip);
-                UInt32 percentValue = 0;
+                UInt32 pixelValue = 0;
                 if (m_packedScanline == null)
                     m_packedScanline = new UInt32[lsize];
                 for (int i = 0; i < lsize; i++)
@@ -473,10 +473,10 @@ namespace Agilent.MicroArray.ScanImageLib
                 m_Directories[page].CustomTags.UnPackBuffer(m_packedScanline, line, lsize, ImageHeader.ImageWidth);
                 for (int i = 0; i < line.Length; i++)
                 {
-                    percentValue = line[i];
-                    if (percentValue > 1048575)
+                    pixelValue = line[i];
+                    if (pixelValue > 1048575)
                     {
-                        throw new Exception(string.Format("Image data (row = {0}, column = {1}, value = {2}) is larger than 20-bit value, not supported!.", linenumber + 1, i, percentValue));
+                        throw new Exception(string.Format("Image data (row = {0}, column = {1}, value = {2}) is larger than 20-bit value, not supported!.", linenumber + 1, i, pixelValue));
                     }
                 }
             }

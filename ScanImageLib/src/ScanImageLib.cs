@@ -917,7 +917,7 @@ namespace Agilent.MicroArray.ScanImageLib
     }
 
         
-    internal class CodeString1
+    internal class CodeStringNode
     {
         public uint PrefixIndex { get; set; }
         public uint First { get; set; }
@@ -925,7 +925,7 @@ namespace Agilent.MicroArray.ScanImageLib
         public uint NextRight { get; set; }
         public byte K { get; set; }
         
-        public CodeString1()
+        public CodeStringNode()
         {
             PrefixIndex = UInt32.MaxValue;
             K = 0;
@@ -934,7 +934,7 @@ namespace Agilent.MicroArray.ScanImageLib
             NextRight = UInt32.MaxValue;
         }
 
-        public CodeString1(byte k)
+        public CodeStringNode(byte k)
         {
             K = k;
             PrefixIndex = UInt32.MaxValue;
@@ -943,7 +943,7 @@ namespace Agilent.MicroArray.ScanImageLib
             NextRight = UInt32.MaxValue;
         }
 
-        public CodeString1(byte k, uint prefixindex)
+        public CodeStringNode(byte k, uint prefixindex)
         {
             K = k;
             PrefixIndex = prefixindex;
