@@ -2,7 +2,6 @@ namespace SyroDex {
     using System;
     using System.IO;
     using System.Reflection;
-    using System.Text;
     using System.Xml;
     using System.Xml.Xsl;
     using System.Xml.XPath;
@@ -20,7 +19,6 @@ namespace SyroDex {
                 string xsltPath2 = Path.Combine( Path.GetDirectoryName( exeArray[0].FullyQualifiedName ), "gridtemplate.xslt" );
 
                 Directory.CreateDirectory( Path.GetDirectoryName( outBlkFile ) );
-                ASCIIEncoding encoding = new ASCIIEncoding();               
                 reader = new XmlTextReader(xmlFile);
                 reader.XmlResolver = null;
                 XPathDocument document = new XPathDocument(reader);
@@ -38,7 +36,6 @@ namespace SyroDex {
                 fstream.Dispose();
 
                 reader.Close();
-                myXslTrans = null;                
             } catch ( Exception ex ) {
                 if ( fstream != null ) fstream.Close();
                 if ( reader != null ) reader.Close();
