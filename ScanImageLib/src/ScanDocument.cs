@@ -722,8 +722,8 @@ namespace Agilent.MicroArray.ScanImageLib
             UInt32 rows = m_Directories[page].RowsPerStrip;
             int offsetindex = (int)((linenumber / rows) / rf);
 
-            UInt32 lengthtoread = (UInt32)(m_Directories[page].StandardTags.GetInt(TiffDict.TIFFTAG_IMAGEWIDTH) *
-                rows * m_Directories[page].StandardTags.GetInt(TiffDict.TIFFTAG_BITSPERSAMPLE) / 8);
+            UInt32 lengthtoread = m_Directories[page].StandardTags.GetInt(TiffDict.TIFFTAG_IMAGEWIDTH) *
+                rows * m_Directories[page].StandardTags.GetInt(TiffDict.TIFFTAG_BITSPERSAMPLE) / 8;
 
             if (offsetindex < m_Directories[page].ImageOffsets.Length)
             {

@@ -127,8 +127,8 @@ namespace Agilent.MicroArray.ScanImageLib
             this.CompressTiff = false;
             this.CreationGUID = Guid.NewGuid();
             this.OriginalGUID = this.CreationGUID;
-            this.ScanRegion = new tRegion((UInt32)0, (UInt32)0, (UInt32)0, (UInt32)0);
-            this.CropRegion = new tRegion((UInt32)0, (UInt32)0, (UInt32)0, (UInt32)0);
+            this.ScanRegion = new tRegion(0, 0, 0, 0);
+            this.CropRegion = new tRegion(0, 0, 0, 0);
 
             this.Operator = "";
             this.HostComputer = "";

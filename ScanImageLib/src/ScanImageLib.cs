@@ -228,16 +228,15 @@ namespace Agilent.MicroArray.ScanImageLib
             for (int i = 0; i < hdr.NumChannels; i++)
             {
                 ChannelProperties prop = channels[i];
-                uint ch = (uint)i;
-                this.PMTChannel[ch] = prop.channel;
-                this.PMTVoltage[ch] = (double)prop.PMTVoltage;
-                this.LaserPower[ch] = (double)prop.LaserPower;
-                this.DarkOffset.Average[ch] = prop.DarkOffsetAverage;
-                this.DarkOffset.Median[ch] = prop.DarkOffsetMedian;
-                this.DarkOffset.NumPts[ch] = prop.DarkOffsetNumCounts;
-                this.DarkOffset.SD[ch] = prop.DarkOffsetStDev;
-                this.Sensitivity[ch] = (double)prop.Sensitivity;
-                this.SaturationValue[ch] = prop.SaturationValue;
+                this.PMTChannel[i] = prop.channel;
+                this.PMTVoltage[i] = prop.PMTVoltage;
+                this.LaserPower[i] = prop.LaserPower;
+                this.DarkOffset.Average[i] = prop.DarkOffsetAverage;
+                this.DarkOffset.Median[i] = prop.DarkOffsetMedian;
+                this.DarkOffset.NumPts[i] = prop.DarkOffsetNumCounts;
+                this.DarkOffset.SD[i] = prop.DarkOffsetStDev;
+                this.Sensitivity[i] = prop.Sensitivity;
+                this.SaturationValue[i] = prop.SaturationValue;
             }
 
             //
@@ -313,7 +312,7 @@ namespace Agilent.MicroArray.ScanImageLib
                     prop.DarkOffsetNumCounts = DarkOffset.NumPts[i];
                     prop.LaserPower = LaserPower[i];
                     prop.PMTVoltage = PMTVoltage[i];
-                    prop.SaturationValue = (uint)SaturationValue[i];
+                    prop.SaturationValue = SaturationValue[i];
                     prop.Sensitivity = Sensitivity[i];
                 }
             if (hdr.NumChannels == 1)
@@ -330,7 +329,7 @@ namespace Agilent.MicroArray.ScanImageLib
                     prop.DarkOffsetNumCounts = DarkOffset.NumPts[channel];
                     prop.LaserPower = LaserPower[channel];
                     prop.PMTVoltage = PMTVoltage[channel];
-                    prop.SaturationValue = (uint)SaturationValue[channel];
+                    prop.SaturationValue = SaturationValue[channel];
                     prop.Sensitivity = Sensitivity[channel];
                 }
             }
@@ -791,11 +790,11 @@ namespace Agilent.MicroArray.ScanImageLib
         }
         protected uint RowInv(uint val)
         {
-            return (uint)(m_End.Row - val + m_Start.Row);
+            return m_End.Row - val + m_Start.Row;
         }
         protected uint ColInv(uint val)
         {
-            return (uint)(m_End.Col - val + m_Start.Col);
+            return m_End.Col - val + m_Start.Col;
         }
         protected PointIndex To(uint row, uint col)
         {

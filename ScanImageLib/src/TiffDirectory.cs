@@ -120,12 +120,12 @@ namespace Agilent.MicroArray.ScanImageLib
 
         public UInt32 HeaderSize()
         {
-            return (UInt32)(this.StandardTags.SizeOfDirectory() + this.StandardTags.SizeOfData());
+            return this.StandardTags.SizeOfDirectory() + this.StandardTags.SizeOfData();
         }
 
         public UInt32 ImageSize()
         {
-            return (UInt32)(this.StandardTags.ImageSize());
+            return this.StandardTags.ImageSize();
         }
 
         public UInt32 ToArray(Byte[] array, UInt32 fileoffset, bool setIFD)

@@ -167,7 +167,7 @@ namespace Agilent.MicroArray.ScanImageLib
                 double[] value = new double[count];
                 for (int i = 0; i < count; i++)
                 {
-                    value[i] = (double)BitConverter.ToDouble(array, (int)arrayOffset);
+                    value[i] = BitConverter.ToDouble(array, (int)arrayOffset);
                     arrayOffset += 8;
                 }
                 m_Prop.SetValue(this, value, null);
@@ -221,7 +221,6 @@ namespace Agilent.MicroArray.ScanImageLib
             for (int i = 0; i < m_PropList.Length; i++)
             {
                 System.Reflection.PropertyInfo prop = m_PropList[i];
-                Type type = prop.PropertyType;
                 UInt32 numElements = GetNumElements(prop);
                 if (numElements > 0)
                 {
@@ -470,7 +469,7 @@ namespace Agilent.MicroArray.ScanImageLib
                 }
                 else if (type == typeof(double))
                 {
-                    double value = (double)BitConverter.ToDouble(array, (int)arrayOffset);
+                    double value = BitConverter.ToDouble(array, (int)arrayOffset);
                     prop.SetValue(this, value, null);
                     arrayOffset += 8;
                 }
@@ -484,7 +483,7 @@ namespace Agilent.MicroArray.ScanImageLib
                     byte[] value = new byte[numElements];
                     for (int j = 0; j < numElements; j++)
                     {
-                        value[j] = (byte)array[arrayOffset];
+                        value[j] = array[arrayOffset];
                         arrayOffset += 1;
                     }
                     prop.SetValue(this, value, null);
@@ -531,7 +530,7 @@ namespace Agilent.MicroArray.ScanImageLib
                     double[] value = new double[numElements];
                     for (int j = 0; j < numElements; j++)
                     {
-                        value[j] = (double)BitConverter.ToDouble(array, (int)arrayOffset);
+                        value[j] = BitConverter.ToDouble(array, (int)arrayOffset);
                         arrayOffset += 8;
                     }
                     prop.SetValue(this, value, null);

@@ -178,17 +178,16 @@ namespace Agilent.MicroArray.ScanImageLib
 		{
 			int i = 0;
 			this.Value = "";
-			uint len = count;
 			StringBuilder builder = new StringBuilder();
 
 			builder.EnsureCapacity((int)count);
 
-			for (i = 0; i < len && array[i + arrayOffset] != 0; i++)
+			for (i = 0; i < count && array[i + arrayOffset] != 0; i++)
 			{
 				builder.Append((char)array[i + arrayOffset]);
 			}
 			this.Value = builder.ToString();
-			arrayOffset += len;
+			arrayOffset += count;
 
 			return arrayOffset;
 		}
@@ -841,8 +840,8 @@ namespace Agilent.MicroArray.ScanImageLib
 		/// </summary>
 		public double Resolution()
 		{
-			uint localres = (uint)this.GetRational(TiffDict.TIFFTAG_XRESOLUTION).Numerator.Value;
-			uint localden = (uint)this.GetRational(TiffDict.TIFFTAG_XRESOLUTION).Denominator.Value;
+			uint localres = this.GetRational(TiffDict.TIFFTAG_XRESOLUTION).Numerator.Value;
+			uint localden = this.GetRational(TiffDict.TIFFTAG_XRESOLUTION).Denominator.Value;
 			uint resunit = this.GetInt(TiffDict.TIFFTAG_RESOLUTIONUNIT);
 			uint myres = 0;
 
@@ -852,7 +851,7 @@ namespace Agilent.MicroArray.ScanImageLib
 			}
 			else
 			{	
-				myres = (uint )(localres / localden);				
+				myres = localres / localden;				
 				if (myres == 0)
 				{
 					return 0.0;
@@ -1073,8 +1072,7 @@ namespace Agilent.MicroArray.ScanImageLib
 
 		private TiffRational GetRational(ushort idx)
 		{
-			TiffRational temp = (TiffRational)IndexOf(idx);
-			return temp;
+			return (TiffRational)IndexOf(idx);
 		}
 
 		private void InitializeConstants()

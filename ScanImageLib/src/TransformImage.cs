@@ -133,7 +133,7 @@ namespace Agilent.MicroArray.ScanImageLib
             {
                 if ( ( numlines + orow ) >= NewGeometry.TransformSize.NumRows )
                 {
-                    numlines = ( uint )( NewGeometry.TransformSize.NumRows - orow );
+                    numlines = NewGeometry.TransformSize.NumRows - orow;
                 }
 
                 // clear the cache
@@ -206,7 +206,7 @@ namespace Agilent.MicroArray.ScanImageLib
         protected void InitializeGeometry( ScanImageHeader hdr )
         {
             uint rows = hdr.ImageLength;
-            uint cols = (uint)hdr.ImageWidth;
+            uint cols = hdr.ImageWidth;
             this.OldImageSize = new SizeIndex( rows, cols );
             this.OldImageStart = new PointIndex( 0, 0 );
 
@@ -250,7 +250,7 @@ namespace Agilent.MicroArray.ScanImageLib
             this.m_CachedLines = new List<uint[]>();
             for ( uint i = 0; i < linestoread; i++ )
             {
-                uint[] line = new uint[ ( uint )this.NewGeometry.TransformSize.NumCols ];
+                uint[] line = new uint[ this.NewGeometry.TransformSize.NumCols ];
                 this.m_CachedLines.Add( line );
             }
 
@@ -265,7 +265,7 @@ namespace Agilent.MicroArray.ScanImageLib
                 this.m_PreviewCachedLines = new List<uint[]>();
                 for ( uint i = 0; i < linestoread; i++ )
                 {
-                    uint[] line = new uint[ ( uint )this.NewPreviewGeometry.TransformSize.NumCols ];
+                    uint[] line = new uint[ this.NewPreviewGeometry.TransformSize.NumCols ];
                     this.m_PreviewCachedLines.Add( line );
                 }
             }
