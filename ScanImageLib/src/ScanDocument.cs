@@ -304,8 +304,8 @@ namespace Agilent.MicroArray.ScanImageLib
                 TestAndSeek(page, linenumber, lsize, reqfactor, (UInt32)line.Length, true);
                 for (UInt32 cx = 0; cx < lsize; cx++)
                 {
-                    if (line[cx] > 65535)
-                        BitConverter.GetBytes((UInt16)65535).CopyTo(m_bscanline, cx * 2);
+                    if (line[cx] > UInt16.MaxValue)
+                        BitConverter.GetBytes(UInt16.MaxValue).CopyTo(m_bscanline, cx * 2);
                     else
                         BitConverter.GetBytes((UInt16)line[cx]).CopyTo(m_bscanline, cx * 2);
                 }
@@ -520,9 +520,9 @@ namespace Agilent.MicroArray.ScanImageLib
             //we need to reset the  histograms..
             for (int cx = 0; cx < ImageHeader.NumChannels; cx++)
             {
-                if (ImageHeader.Channels[cx].channel == 0)//red
+                if (ImageHeader.Channels[cx].channel == (uint)eChannel.eRed)
                     pixelOpArray[cx] = red;
-                else if (ImageHeader.Channels[cx].channel == 1)//green
+                else if (ImageHeader.Channels[cx].channel == (uint)eChannel.eGreen)
                     pixelOpArray[cx] = green;
                 if (pixelOpArray[cx] != null)
                     pixelOpArray[cx].Reset();
@@ -570,9 +570,9 @@ namespace Agilent.MicroArray.ScanImageLib
             //we need to reset the  histograms..
             for (int cx = 0; cx < numch; cx++)
             {
-                if (ImageHeader.Channels[cx].channel == 0)//red
+                if (ImageHeader.Channels[cx].channel == (uint)eChannel.eRed)
                     pixelOpArray[cx] = red;
-                else if (ImageHeader.Channels[cx].channel == 1)//green
+                else if (ImageHeader.Channels[cx].channel == (uint)eChannel.eGreen)
                     pixelOpArray[cx] = green;
                 if ((doVisit != false) && (pixelOpArray[cx] != null))
                     pixelOpArray[cx].Reset();
@@ -766,8 +766,8 @@ namespace Agilent.MicroArray.ScanImageLib
             {
                 if (m_numpixelsSampled[cx] == 0)
                     m_numpixelsSampled[cx] = 1;
-                if (m_accumulatedScanline[cx] / m_numpixelsSampled[cx] > 65535)
-                    BitConverter.GetBytes((UInt16)65535).CopyTo(m_bscanline, cx * 2);
+                if (m_accumulatedScanline[cx] / m_numpixelsSampled[cx] > UInt16.MaxValue)
+                    BitConverter.GetBytes(UInt16.MaxValue).CopyTo(m_bscanline, cx * 2);
                 else
                     BitConverter.GetBytes((UInt16)(m_accumulatedScanline[cx] / m_numpixelsSampled[cx])).CopyTo(m_bscanline, cx * 2);
             }

@@ -31,9 +31,9 @@ namespace Agilent.MicroArray.ScanImageLib
         public uint Rescans { get; set; }
         public fRECTElement CropRegion { get; set; }
         public fRECTElement ScanRegion { get; set; }
-        [TifAttr(Num = 4)]
+        [TifAttr(Num = kMaxImages)]
         public double[] PMTVoltage { get; set; }
-        [TifAttr(Num = 4)]
+        [TifAttr(Num = kMaxImages)]
         public double[] LaserPower { get; set; }
         public GUIDElement CreationGUID { get; set; }
         public GUIDElement OriginalGUID { get; set; }
@@ -50,13 +50,13 @@ namespace Agilent.MicroArray.ScanImageLib
         public double YOffset { get; set; }
         public uint HasPreviewScans { get; set; }
         public double PercentAutoFocusHold { get; set; }
-        [TifAttr(Num = 4)]
+        [TifAttr(Num = kMaxImages)]
         public double[] Sensitivity { get; set; }
         public uint NumberOfFiles { get; set; }
         public uint NumberOfChannels { get; set; }
         [TifAttr(Num = kOrientationSize)]
         public FixedStringElement ImageOrientation { get; set; }
-        [TifAttr(Num = 4)]
+        [TifAttr(Num = kMaxImages)]
         public uint[] SaturationValue { get; set; }
         public double GlassThickness { get; set; }
 
@@ -128,7 +128,7 @@ namespace Agilent.MicroArray.ScanImageLib
             BinSize.cy = 1;
             NumberOfFiles = 1; 
             NumberOfChannels = numchannels; 
-            ImageOrientation.Value = m_Orientation[2];  
+            ImageOrientation.Value = m_Orientation[(int)eScanOrientation.eBackBarcodeLeft];  
             GlassThickness = 0.0; 
             Slope = 0.0;
             YOffset = 0.0;

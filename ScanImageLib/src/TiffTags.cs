@@ -352,7 +352,7 @@ namespace Agilent.MicroArray.ScanImageLib
 
 				i = (int)entry.Value.ItemCount;
 
-				if (entry.Value.Type == 4)			//	long
+				if (entry.Value.Type == (ushort)TIFFDataType.TIFF_LONG)
 				{
 					if (i == 1 || i == 0)
 					{
@@ -385,7 +385,7 @@ namespace Agilent.MicroArray.ScanImageLib
 						}
 					}
 				}
-				else if (entry.Value.Type == 3)		//	short
+				else if (entry.Value.Type == (ushort)TIFFDataType.TIFF_SHORT)
 				{
 					if (i == 1)
 					{
@@ -419,7 +419,7 @@ namespace Agilent.MicroArray.ScanImageLib
 						}
 					}
 				}
-				else if (entry.Value.Type == 2)		//	ascii
+				else if (entry.Value.Type == (ushort)TIFFDataType.TIFF_ASCII)
 				{
 					element = new TiffStringElement(true);
 
@@ -438,13 +438,13 @@ namespace Agilent.MicroArray.ScanImageLib
 						stream.Read(tagData, 0, i);
 					}
 				}
-				else if (entry.Value.Type == 5)		//	rational
+				else if (entry.Value.Type == (ushort)TIFFDataType.TIFF_RATIONAL)
 				{
 					element = new TiffRational();
 					stream.Seek(entry.Value.Offset, SeekOrigin.Begin);
 					stream.Read(tagData,0,(int)element.SizeOf());
 				}
-				else if (entry.Value.Type == 1)		//	byte
+				else if (entry.Value.Type == (ushort)TIFFDataType.TIFF_BYTE)
 				{
 					if (entry.Value.Tag == TiffDict.TIFFTAG_AT_BSP_STRU)
 					{
@@ -1082,7 +1082,7 @@ namespace Agilent.MicroArray.ScanImageLib
 			SetInt(TiffDict.TIFFTAG_SAMPLESPERPIXEL, 1);
 			SetInt(TiffDict.TIFFTAG_ROWSPERSTRIP, 1);
 			SetInt(TiffDict.TIFFTAG_MINSAMPLEVALUE, 0);
-			SetInt(TiffDict.TIFFTAG_MAXSAMPLEVALUE, 65535);
+			SetInt(TiffDict.TIFFTAG_MAXSAMPLEVALUE, UInt16.MaxValue);
 			SetInt(TiffDict.TIFFTAG_PLANARCONFIG, TiffDict.PLANARCONFIG_CONTIG);
 			SetInt(TiffDict.TIFFTAG_RESOLUTIONUNIT, TiffDict.RESUNIT_CENTIMETER);
 			if (this.m_listOfElements.ContainsKey(TiffDict.TIFFTAG_MDFILETAG))
